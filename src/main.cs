@@ -363,7 +363,10 @@ namespace PSP_Boot_Configurator
 
 		public void Write( Stream p_objStream )
 		{
-			p_objStream.WriteByte( 0x00 );
+			if(!m_sNames.ContainsKey( 0 ))
+			{
+				p_objStream.WriteByte( 0x00 );
+			}
 
 			foreach(KeyValuePair<int, string> objKeyValuePair in m_sNames)
 			{

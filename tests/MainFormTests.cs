@@ -99,6 +99,10 @@ public class MainFormTests
 		Assert.Equal( 0x0F803001u, BitConverter.ToUInt32( pSaved, 0 ) );
 		Assert.Equal( (uint)pSaved.Length, BitConverter.ToUInt32( pSaved, 28 ) );
 		Assert.Single( Encoding.ASCII.GetString( pSaved ).Split( '\0' ), sName => sName == "/kd/sysmem.prx" );
+		int iNameTableOffset = BitConverter.ToInt32( pSaved, 24 );
+		MemoryStream objNameTable = new MemoryStream( );
+		BootConfigNameTable.Read( new MemoryStream( pSaved, iNameTableOffset, pSaved.Length - iNameTableOffset ), (uint)( pSaved.Length - iNameTableOffset ) ).Write( objNameTable );
+		Assert.Equal( pSaved.Skip( iNameTableOffset ), objNameTable.ToArray( ) );
 		objForm = OpenForm( sFilename );
 		Assert.Equal( new[ ] { "Vsh /kd/sysmem.prx Load Kernel 205", "Vsh /vsh/module/vshmain.prx LoadStart User 205" }, Describe( ActivateMode( objForm, 0 ) ) );
 		Assert.Equal( new[ ] { "Game /kd/loadcore.prx LoadStart Kernel 205", "0 /kd/new.prx Load Kernel 0", "0 /kd/sysmem.prx Load Kernel 0", "0  Load Kernel 0" }, Describe( ActivateMode( objForm, 1 ) ) );
