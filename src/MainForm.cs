@@ -33,8 +33,8 @@ namespace PSP_Boot_Configurator
 			objSplitContainer.Panel2.Controls.Add( m_objBootEntryGrid );
 
 			ToolStripMenuItem objFileMenu = new ToolStripMenuItem( "&File" );
-			objFileMenu.DropDownItems.Add( "&Open...", null, new EventHandler( m_objOpenMenuItem_Click ) );
-			objFileMenu.DropDownItems.Add( "&Save...", null, new EventHandler( m_objSaveMenuItem_Click ) );
+			objFileMenu.DropDownItems.Add( "&Open...", null, new EventHandler( OpenMenuItem_Click ) );
+			objFileMenu.DropDownItems.Add( "&Save...", null, new EventHandler( SaveMenuItem_Click ) );
 			MenuStrip objMenuStrip = new MenuStrip( );
 			objMenuStrip.Items.Add( objFileMenu );
 
@@ -150,7 +150,7 @@ namespace PSP_Boot_Configurator
 			m_objBootEntryGrid.DataSource = ( (BootConfigMode)m_objModeGrid.ActiveRow.ListObject ).BootEntries;
 		}
 
-		private void m_objOpenMenuItem_Click( object sender, EventArgs e )
+		private void OpenMenuItem_Click( object sender, EventArgs e )
 		{
 			OpenFileDialog objDialog = new OpenFileDialog( );
 			if(objDialog.ShowDialog( this ) == DialogResult.OK && !Open( objDialog.FileName ))
@@ -159,7 +159,7 @@ namespace PSP_Boot_Configurator
 			}
 		}
 
-		private void m_objSaveMenuItem_Click( object sender, EventArgs e )
+		private void SaveMenuItem_Click( object sender, EventArgs e )
 		{
 			SaveFileDialog objDialog = new SaveFileDialog( );
 			if(m_objHeader != null && objDialog.ShowDialog( this ) == DialogResult.OK)
