@@ -13,9 +13,9 @@ public class MainFormTests
 		string sNames = "\0/kd/sysmem.prx\0/vsh/module/vshmain.prx\0/kd/loadcore.prx\0";
 		MemoryStream objStream = new MemoryStream( );
 		BinaryWriter objWriter = new BinaryWriter( objStream );
-		foreach(uint i in new uint[ ] { 0x0F803001, 0, 64, 2, 128, 3, 224, 224 + (uint)sNames.Length })
+		foreach(uint iHeaderField in new uint[ ] { 0x0F803001, 0, 64, 2, 128, 3, 224, 224 + (uint)sNames.Length })
 		{
-			objWriter.Write( i );
+			objWriter.Write( iHeaderField );
 		}
 		objWriter.Write( new byte[ 32 ] );
 		ushort[ ][ ] objRecords =
